@@ -8,6 +8,7 @@
  */
 using System;
 using System.Diagnostics;
+using Process = System.Diagnostics.Process;
 using System.Collections.Specialized;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -316,7 +317,7 @@ namespace BridaTix
                 // beginLen is one past the first dot, and the next dot ends the line. For
                 // X.Abc.Trial, beginLen is 2 and endLen is 5, which returns abc.
                 int beginLen = assembly.IndexOf(".") + 1;
-                if (beginLen == -1)
+                if (beginLen == 0)
                 {
                     beginLen = assembly.IndexOf(" ") + 1;
                     int c = assembly.IndexOf(" ", beginLen);
