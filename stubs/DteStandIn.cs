@@ -110,7 +110,7 @@ namespace BridaTix.Stubs
     public class TabStandIn
     {
         private readonly TabsStandIn owner;
-        public string Name { get; set; }
+        public string Name { get; }
         /// <summary>Each item's name and data (the assembly path).</summary>
         public readonly List<string[]> Items = new List<string[]>();
 
@@ -145,8 +145,6 @@ namespace BridaTix.Stubs
 
         public Project AddFromTemplate(string fileName, string destination, string projectName, bool exclusive)
         {
-            if (exclusive)
-                Open = 0;
             Created.Add(new[] { fileName, destination, projectName });
             Open++;
             return null;
