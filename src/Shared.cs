@@ -177,7 +177,7 @@ namespace BridaTix
             {
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(Shared.AssemblyFoldersKey);
                 keyNames = rk.GetSubKeyNames();
-                GetDartKeys(keyNames, assembly, install, false);
+                GetDartKeys(keyNames, assembly, install, false, Shared.AssemblyFoldersKey);
             }
             catch { }
 
@@ -185,7 +185,7 @@ namespace BridaTix
             {
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(Shared.AssemblyFoldersX64);
                 keyNames = rk.GetSubKeyNames();
-                GetDartKeys(keyNames, assembly, install, false);
+                GetDartKeys(keyNames, assembly, install, false, Shared.AssemblyFoldersX64);
             }
             catch { }
 
@@ -194,7 +194,7 @@ namespace BridaTix
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(Shared.AssemblyFoldersKey);
                 keyNames = rk.GetSubKeyNames();
                 // Passing true makes GetDartKeys reopen each subkey under HKCU instead of HKLM.
-                GetDartKeys(keyNames, assembly, install, true);
+                GetDartKeys(keyNames, assembly, install, true, Shared.AssemblyFoldersKey);
             }
             catch { }
 
@@ -202,7 +202,7 @@ namespace BridaTix
             {
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(Shared.AssemblyFoldersX64);
                 keyNames = rk.GetSubKeyNames();
-                GetDartKeys(keyNames, assembly, install, true);
+                GetDartKeys(keyNames, assembly, install, true, Shared.AssemblyFoldersX64);
             }
             catch { }
 
@@ -218,7 +218,7 @@ namespace BridaTix
 
 
 
-        private static void GetDartKeys(string[] keyNames, string assembly, bool install, bool CurrentUser)
+        private static void GetDartKeys(string[] keyNames, string assembly, bool install, bool CurrentUser, string foldersKey)
         {
             string prodLINE = "";
             string statusModifier = "";
@@ -242,7 +242,7 @@ namespace BridaTix
                     // the same line pass.
                     if (keyName.ToUpper() != assembly.ToUpper() || install)
                     {
-                        RegistryKey key = (CurrentUser ? Registry.CurrentUser.OpenSubKey(Shared.AssemblyFoldersKey + "\\" + keyName) : Registry.LocalMachine.OpenSubKey(Shared.AssemblyFoldersKey + "\\" + keyName));
+                        RegistryKey key = (CurrentUser ? Registry.CurrentUser.OpenSubKey(foldersKey + "\\" + keyName) : Registry.LocalMachine.OpenSubKey(foldersKey + "\\" + keyName));
 
                         //This is ONLY valid for PowerTCP.  We need to add both catagories of tcp toolboxes.
                         if (keyName.ToUpper() == "DART.POWERTCP.EMULATION.VT")

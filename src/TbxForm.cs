@@ -267,9 +267,11 @@ namespace BridaTix
 			this.lblStatus.Text = "Adding components from " + assemblyName + " ...";
 
 			//Create a dummy project
-			string tempFileName = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetTempFileName());
-			// GetTempFileName creates an empty file; only its name without extension is reused,
-			// appended to the temp folder path, as the dummy project's location.
+			string tempFile = System.IO.Path.GetTempFileName();
+			string tempFileName = System.IO.Path.GetFileNameWithoutExtension(tempFile);
+			// GetTempFileName creates an empty file, deleted at the end of the method; only its
+			// name without extension is reused, appended to the temp folder path, as the dummy
+			// project's location.
 			string dummyProjN = String.Format("{0}{1}", System.IO.Path.GetTempPath(), tempFileName);
 			Solution2 so = dte.Solution as Solution2;
 			// A C# Windows application project is created from the template in that location and
@@ -300,6 +302,7 @@ namespace BridaTix
 
             //Close solution without saving
             dte.Solution.Close(false);
+            System.IO.File.Delete(tempFile);
 		}
 
 		private void TbxForm_Load(object sender, EventArgs e)

@@ -56,6 +56,16 @@ namespace BridaTix.Tests
         }
 
         [Fact]
+        public void AKeyOfTheWow64BranchIsReadThere()
+        {
+            const string key = "SOFTWARE\\Wow6432Node\\Microsoft\\.NETFramework\\AssemblyFolders\\Dart.PowerWEB.Upload";
+            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(key))
+                rk.SetValue("", "/lib/wow64");
+            try { Assert.Contains("/lib/wow64\\dart.powerweb.upload.dll", Found("Dart.PowerWEB.Upload", true)); }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(key, false); }
+        }
+
+        [Fact]
         public void AKeyTakesTheOtherKeysOfItsLineAndEditionAndItselfOnlyWithInstall()
         {
             string[] others = Files("Dart.PowerTCP.Mail",
